@@ -94,9 +94,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                     // already has.
                     sprite.Scale.X *= -1;
                     sprite.Play("down");
-                    // This flag name has no underscore before the number, unlike every other case,
-                    // so it must match whatever the cutscene sets exactly.
-                    if (Session.GetFlag("ss2023_fore_cutscene8"))
+                    if (Session.GetFlag("ss2023_fore_cutscene_8"))
                         RemoveSelf();
                     else
                         Add(new Coroutine(WatchRoutine(120f, new CS_BossEnd(this))));

@@ -19,7 +19,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         float[] variance = new float[] { 40f, -28f, 36f, -34f, -32f, 16f };
         int varianceIndex = 0;
         public ForestArcher(EntityData data, Vector2 offset)
-            : base(data.Position + offset, 24f, 20f, 4, "forestArcher", hasCallback: true, left: data.Bool("left")) {
+            : base(data.Position + offset, 24f, 20f, 4, "forestArcher", changeBounce: true, faceLeft: data.Bool("left")) {
             State.SetCallbacks(0, IdleUpdate, null, IdleBegin, null);
             State.SetCallbacks(1, AttackUpdate, AttackRoutine, AttackBegin, null);
             State.SetCallbacks(2, RunUpdate, null, RunBegin, null);

@@ -23,12 +23,10 @@ namespace Celeste.Mod.SS2023Helper.Entities
             Add(new PlayerCollider(OnHitPlayer, Collider));
             collide = new Collision(onCollide);
             Depth = -10000;
-        }
-        public ForestProjectile Init(Vector2 pos, Vector2 initSpeed) {
-            // Init adds a new Image each time it is called, so a reused instance gains an extra
-            // image per call.
             Add(image = new Image(GFX.Game["objects/forestProjectile/SS2023/galvevo/idle_0"]));
             image.CenterOrigin();
+        }
+        public ForestProjectile Init(Vector2 pos, Vector2 initSpeed) {
             Position = pos;
             Speed = initSpeed;
             // Picks a random spin direction for each rock. The spin rate scales with horizontal

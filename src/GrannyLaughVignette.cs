@@ -79,6 +79,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             Add(menu = new TextMenu());
             menu.Add(new TextMenu.Button(Dialog.Clean("intro_vignette_resume")).Pressed(CloseMenu));
             menu.Add(new TextMenu.Button(Dialog.Clean("intro_vignette_skip")).Pressed(StartGame));
+            menu.Add(new TextMenu.Button(Dialog.Clean("intro_vignette_quit")).Pressed(ReturnToMap));
             // Pause, ESC and cancel all close the menu, the same as the resume button.
             menu.OnPause = (menu.OnESC = (menu.OnCancel = CloseMenu));
         }

@@ -44,7 +44,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
         /// The base entity's sprite is only shown for the explosion; the turret is drawn from the
         /// base and arm images.
         /// </summary>
-        public SentryLaser(EntityData data, Vector2 offset) : base(data.Position + offset, 24, 16f, 10, "sentryLaser", false)
+        public SentryLaser(EntityData data, Vector2 offset) : base(data.Position + offset, 24, 16f, 10, "sentryLaser", false, false)
         {
             Collider.Position.Y += 4f;
             Add(this.chargeSfx = new SoundSource());

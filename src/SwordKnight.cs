@@ -15,6 +15,13 @@ namespace Celeste.Mod.SS2023Helper.Entities;
 [CustomEntity("SS2023/SwordKnight")]
 [TrackedAs(typeof(CollidableEnemy))]
 public class SwordKnight : CollidableEnemy {
+    private enum States {
+        Patrol,
+        Chase,
+        Attack,
+        Idle
+    }
+
     public static ParticleType P_Impact = TheoCrystal.P_Impact;
 
     private float patrolTime;

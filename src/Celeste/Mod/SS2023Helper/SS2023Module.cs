@@ -307,7 +307,7 @@ namespace Celeste.Mod.SS2023Helper {
         /// Followers are tagged Global and added to DoNotLoad while the room unloads, so they
         /// survive the swap and are not spawned a second time.
         /// </summary>
-        public static void TeleportTo(Level level, Player player) {
+        public static void TeleportTo(Level level, Player player, string room = "end") {
             LevelData leveldata = level.Session.LevelData;
             level.OnEndOfFrame += delegate {
                 Vector2 position = player.Position;
@@ -317,7 +317,7 @@ namespace Celeste.Mod.SS2023Helper {
                 int dashCount = player.Dashes;
                 float stamina = player.Stamina;
                 Facings facing = player.Facing;
-                level.Session.Level = "end";
+                level.Session.Level = room;
                 Leader leader2 = player.Get<Leader>();
                 foreach (Follower item in leader2.Followers) {
                     if (item.Entity != null) {
@@ -330,7 +330,7 @@ namespace Celeste.Mod.SS2023Helper {
                 level.Add(player);
                 level.LoadLevel(Player.IntroTypes.None);
                 leveldata = level.Session.LevelData;
-                // Respawns at the spawn in room "end" closest to (-3000, 690). Followers and their
+                // Respawns at the spawn in the new room closest to (-3000, 690). Followers and their
                 // past trail points are shifted by the same delta as the player.
                 level.Session.RespawnPoint = level.Session.LevelData.Spawns.ClosestTo(new Vector2(-3000, 690));
                 player.Position = level.Session.RespawnPoint.Value;

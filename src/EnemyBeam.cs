@@ -1,0 +1,61 @@
+using Microsoft.Xna.Framework;
+using Monocle;
+
+namespace Celeste.Mod.SS2023Helper.Entities {
+    /// <summary>
+    /// Laser fired by BotShooter and ForeBoss. The aim follows the player until half a second
+    /// before chargeTime, holds for that half second, then the beam is active for 0.15 s and hurts
+    /// a player whose hitbox its line crosses.
+    /// </summary>
+    [Pooled]
+    public class EnemyBeam : Entity {
+        private const float HoldTime = 0.5f;
+        private const float ActiveTime = 0.15f;
+
+        private CollidableEnemy owner;
+        private Vector2 target;
+        private float chargeTime;
+        private float timer;
+        private Level level;
+
+        public EnemyBeam() {
+            Depth = -1000000;
+        }
+
+        public EnemyBeam Init(CollidableEnemy owner, Vector2 origin, Vector2 target, float chargeTime) {
+            this.owner = owner;
+            Position = origin;
+            this.target = target;
+            this.chargeTime = chargeTime;
+            timer = 0f;
+            return this;
+        }
+
+        public override void Added(Scene scene) {
+            base.Added(scene);
+            level = SceneAs<Level>();
+        }
+
+        public override void Update() {
+            base.Update();
+            Player player = level.Tracker.GetEntity<Player>();
+            if (timer < chargeTime - HoldTime) {
+                if (player != null) {
+                    target = player.Center;
+                }
+            } else if (timer >= chargeTime) {
+                Vector2 direction = (target - Position).SafeNormalize();
+                // The line runs from the origin past the room's far corner, so it always reaches
+                // the room's edge.
+                Vector2 end = Position + direction * (level.Bounds.Width + level.Bounds.Height);
+                if (player != null && player.Collider.Intersects(player.Position, Position, end)) {
+                    SS2023Module.PlayerTakesDamage(direction, 1);
+                }
+            }
+            timer += Engine.DeltaTime;
+            if (timer >= chargeTime + ActiveTime) {
+                RemoveSelf();
+            }
+        }
+    }
+}
