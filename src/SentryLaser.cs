@@ -80,7 +80,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                     turretBase.Rotation = (float)(Math.PI / 2.0);
                     turretArm.Rotation = (float)(Math.PI / 2.0);
                     sprite.Rotation = (float)(Math.PI / 2.0);
-                    this.Collider = new Hitbox(16f, 24f, 4f, 12f);
+                    this.Collider = new Hitbox(16f, 24f, -12f, -12f);
                     break;
                 case 3:
                     // Ceiling
