@@ -32,7 +32,7 @@ namespace SS2023Helper.Tests {
         /// the start room also holds the given entities and solids.</summary>
         public static MapData Map(string entities, string room, string solids, string sid) {
             string rooms = string.Join(",", Rooms.Select((name, i) => $@"{{ ""name"": ""{name}"", ""x"": {i * 400}, ""y"": 0, ""width"": 320, ""height"": 184,
-                ""solids"": [[0, 168, 320, 16]{(name == room ? solids : "")}], ""spawns"": [[40, 160]],
+                ""solids"": [[0, 168, 320, 16]{(name == room ? solids : "")}], ""spawns"": [[40, 168]],
                 ""entities"": [{(name == room ? entities : "")}] }}"));
             return MapData.Load($@"{{ ""sid"": ""{sid}"", ""rooms"": [{rooms}] }}");
         }
@@ -56,6 +56,17 @@ namespace SS2023Helper.Tests {
                 eachFrame?.Invoke();
                 Engine.Frame();
             }
+        }
+
+        /// <summary>Runs frames until the condition holds, at most the given seconds; returns whether it held.</summary>
+        public static bool Until(Func<bool> condition, float seconds) {
+            for (int i = 0; i < seconds * 60f; i++) {
+                if (condition()) {
+                    return true;
+                }
+                Engine.Frame();
+            }
+            return condition();
         }
 
         public static void Seconds(float seconds) => Frames((int)Math.Ceiling(seconds * 60f));

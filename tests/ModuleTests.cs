@@ -13,7 +13,7 @@ namespace SS2023Helper.Tests {
 
         [Fact]
         public void LoadingAttachesTheHooksAndBuildsBothBanksUnloadingDetachesThem() {
-            Assert.Equal("botBomber", SS2023Module.SpriteBank.Create("botBomber").CurrentAnimationID == "idle" ? "botBomber" : null);
+            Assert.Equal("idle", SS2023Module.SpriteBank.Create("botBomber").CurrentAnimationID);
             Assert.NotNull(SS2023Module.GuiBank.Create("strawberryIcon"));
             Start(room: "d-boss");
             Assert.Equal(3, Icons);
