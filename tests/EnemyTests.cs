@@ -70,7 +70,7 @@ namespace SS2023Helper.Tests {
             Place(ThePlayer, 60, 168);
             Assert.True(Until(() => Count<ForestProjectile>() > 0, 2f));
             ForestProjectile rock = First<ForestProjectile>();
-            Place(ThePlayer, rock.X - rock.Level().LevelOffset.X, rock.Y + 5f);
+            Place(ThePlayer, rock.X - TheLevel.LevelOffset.X, rock.Y + 5f);
             Frames(5);
             Assert.Equal(2, Health);
             Assert.Equal(4, Count<Debris>());
@@ -189,9 +189,5 @@ namespace SS2023Helper.Tests {
             Assert.Equal(0, Count<CollidableEnemy>() + Count<ForeBossHP>());
             Assert.True(Until(() => TheLevel.Session.Level == "end", 2f));
         }
-    }
-
-    internal static class EntityExt {
-        public static Level Level(this Entity entity) => entity.SceneAs<Level>();
     }
 }

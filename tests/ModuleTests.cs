@@ -9,7 +9,7 @@ using static SS2023Helper.Tests.Host;
 
 namespace SS2023Helper.Tests {
     public class ModuleTests {
-        private static int Icons => Count<PlayerHealthBar>() == 0 ? 0 : Engine.Scene.Entities.Count(e => e.GetType().Name == "StrawberryIcon");
+        private static int Icons => Engine.Scene.Entities.Count(e => e.GetType().Name == "StrawberryIcon");
 
         [Fact]
         public void LoadingAttachesTheHooksAndBuildsBothBanksUnloadingDetachesThem() {

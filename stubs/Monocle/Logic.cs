@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework;
 
 namespace Monocle {
     public class Coroutine : Component {
-        public bool Finished;
         public bool RemoveOnComplete;
         private readonly Stack<IEnumerator> enumerators = new Stack<IEnumerator>();
         private float waitTimer;
@@ -53,7 +52,6 @@ namespace Monocle {
                 }
                 return;
             }
-            Finished = true;
             Active = false;
             if (RemoveOnComplete) {
                 RemoveSelf();
@@ -64,7 +62,6 @@ namespace Monocle {
             Cancel();
             enumerators.Push(functionCall);
             Active = true;
-            Finished = false;
         }
 
         public void Cancel() {
@@ -72,13 +69,11 @@ namespace Monocle {
             enumerators.Clear();
             waitTimer = 0f;
             Active = false;
-            Finished = true;
         }
     }
 
     public class StateMachine : Component {
         public bool Locked;
-        public int PreviousState;
         private int state = -1;
         private readonly Func<int>[] updates;
         private readonly Func<IEnumerator>[] coroutines;
@@ -106,10 +101,10 @@ namespace Monocle {
                 if (Locked || state == value) {
                     return;
                 }
-                PreviousState = state;
+                int previous = state;
                 state = value;
-                if (PreviousState >= 0) {
-                    ends[PreviousState]?.Invoke();
+                if (previous >= 0) {
+                    ends[previous]?.Invoke();
                 }
                 begins[state]?.Invoke();
                 if (coroutines[state] != null) {
