@@ -14,7 +14,8 @@ public static class Program {
 
     private static readonly Dictionary<string, VirtualButton> Buttons = new Dictionary<string, VirtualButton> {
         ["jump"] = Input.Jump, ["dash"] = Input.Dash, ["grab"] = Input.Grab, ["talk"] = Input.Talk,
-        ["pause"] = Input.Pause, ["esc"] = Input.ESC, ["confirm"] = Input.MenuConfirm, ["cancel"] = Input.MenuCancel
+        ["pause"] = Input.Pause, ["esc"] = Input.ESC, ["confirm"] = Input.MenuConfirm, ["cancel"] = Input.MenuCancel,
+        ["up"] = Input.MenuUp, ["down"] = Input.MenuDown
     };
 
     public static int Main(string[] args) {

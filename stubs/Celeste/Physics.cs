@@ -65,6 +65,18 @@ namespace Celeste {
         }
     }
 
+    /// <summary>The game's plain hazard: touching it kills the player, sent away from it.</summary>
+    public class Spikes : Entity {
+        public Spikes(EntityData data, Vector2 offset) : base(data.Position + offset) {
+            Collider = new Hitbox(data.Width, data.Height);
+            Add(new PlayerCollider(OnCollide));
+        }
+
+        private void OnCollide(Player player) {
+            player.Die((player.Center - Center).SafeNormalize());
+        }
+    }
+
     public class Actor : Entity {
         public bool AllowPushing = true;
         private Vector2 movementCounter;

@@ -39,7 +39,8 @@ namespace Celeste.Mod {
             ["seekerBarrier"] = (data, offset, id) => new SeekerBarrier(data, offset),
             ["jumpThru"] = (data, offset, id) => new JumpThru(data.Position + offset, data.Width),
             ["invisibleBarrier"] = (data, offset, id) => new InvisibleBarrier(data.Position + offset, data.Width, data.Height),
-            ["glider"] = (data, offset, id) => new Glider(data, offset)
+            ["glider"] = (data, offset, id) => new Glider(data, offset),
+            ["spikes"] = (data, offset, id) => new Spikes(data, offset)
         };
 
         public static class Events {
