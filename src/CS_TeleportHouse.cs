@@ -8,7 +8,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
 {
      /// <summary>
      /// Scripted scene that locks the player and fades the screen to white, then frees the player
-     /// in OnEnd.
+     /// in OnEnd and moves it to room end.
      /// </summary>
      public class CS_TeleportHouse : CutsceneEntity
      {
@@ -64,7 +64,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
             {
                 Duration = 1f
             };
-            // WipeColor is static, so this white also applies to wipes started after this one.
+            // WipeColor is static, so the white stays until TeleportTo's fade-in sets it back to black.
             ScreenWipe.WipeColor = Color.White;
             // Waits out the 1 second wipe before the scene ends.
             yield return 1f;
@@ -72,7 +72,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
 
         private void TeleportToEnd()
         {
-
+            SS2023Module.TeleportTo(level, player);
         }
 
         public override void OnEnd(Level level)

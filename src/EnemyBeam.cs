@@ -57,5 +57,12 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 RemoveSelf();
             }
         }
+
+        public override void Render() {
+            // Thin and faint while aiming and holding, thick once active.
+            bool active = timer >= chargeTime;
+            Vector2 end = Position + (target - Position).SafeNormalize() * (level.Bounds.Width + level.Bounds.Height);
+            Draw.Line(Position, end, active ? Color.Red : Color.Red * 0.4f, active ? 3f : 1f);
+        }
     }
 }

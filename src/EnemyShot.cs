@@ -47,5 +47,9 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             SS2023Module.PlayerTakesDamage(velocity.SafeNormalize(), 1);
             RemoveSelf();
         }
+
+        public override void Render() {
+            Draw.Rect(Left, Top, Width, Height, color);
+        }
     }
 }

@@ -255,6 +255,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
         private void AttackBegin() {
             this.attackable = true;
+            this.stopAttack = false;
             this.sprite.Play("idle");
             this.FacePlayer();
             this.startNode = this.Position;

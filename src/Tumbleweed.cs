@@ -60,9 +60,8 @@ public class Tumbleweed : Actor {
         if (!base.OnGround()) {
             Speed.Y = Calc.Approach(Speed.Y, 80f, num * Engine.DeltaTime);
         } else {
-            // Each grounded frame slows it by 1 unit per second, frame-rate dependent; it breaks
-            // once under 5.
-            Speed.X--;
+            // Each grounded frame slows it by 1 toward zero; it breaks once under 5.
+            Speed.X = Calc.Approach(Speed.X, 0f, 1f);
         }
 
         // Leaving the camera vertically also breaks it, so weeds never pile up off screen.

@@ -1,5 +1,6 @@
 using System.Linq;
 using Celeste;
+using Celeste.Mod;
 using Celeste.Mod.SS2023Helper.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -169,6 +170,19 @@ namespace SS2023Helper.Tests {
             Assert.True(Until(() => Count<EnemyShot>() > 0, 2f));
             Assert.True(Until(() => boss.Position == TheLevel.LevelOffset + new Vector2(100, 100), 10f));
             Assert.True(Logged("[audio] event:/galvevo/SS2023/SFX/teleport"));
+        }
+
+        [Fact]
+        public void ThePhaseSevenBossTeleportsWhenApproachedAndAttacksAgainAtTheNextNode() {
+            Start(Entity("SS2023/ForeBoss", 200, 140, "{ \"phase\": 7 }", "[[100, 100]]"));
+            ForeBoss boss = First<ForeBoss>();
+            SaveData.Instance.Assists.Invincible = true;
+            Hold(1, 2);
+            Assert.True(Until(() => Logged("[audio] event:/char/badeline/boss_laser_charge"), 1f));
+            Place(ThePlayer, 200, 168);
+            Assert.True(Until(() => boss.Position == TheLevel.LevelOffset + new Vector2(100, 100), 2f));
+            Logger.Lines.Clear();
+            Assert.True(Until(() => Logged("[audio] event:/char/badeline/boss_"), 3f));
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace SS2023Helper.Tests {
         }
 
         [Fact]
-        public void TheHouseTeleportLocksFadesToWhiteAndFreesThePlayer() {
+        public void TheHouseTeleportLocksFadesToWhiteAndFreesThePlayerInEnd() {
             Start();
             TheLevel.Add(new CS_TeleportHouse());
             Frames(2);
@@ -99,9 +99,12 @@ namespace SS2023Helper.Tests {
             Seconds(0.5f);
             Assert.True(Logged("[wipe] out white 1s"));
             Seconds(1f);
+            Assert.Equal("end", TheLevel.Session.Level);
             Assert.False(ThePlayer.StateMachine.Locked);
             Assert.Equal(Player.StNormal, ThePlayer.StateMachine.State);
             Assert.False(TheLevel.InCutscene);
+            Seconds(4f);
+            Assert.Equal(Color.Black, ScreenWipe.WipeColor);
         }
 
         [Fact]
@@ -134,6 +137,17 @@ namespace SS2023Helper.Tests {
             weed.Position = ThePlayer.Position - new Vector2(0f, 8f);
             Frames(2);
             Assert.DoesNotContain(weed, Engine.Scene.Entities);
+            Assert.Equal(3, Health);
+        }
+
+        [Fact]
+        public void AGroundedTumbleweedSlowsAndBreaks() {
+            Start();
+            Tumbleweed weed = new Tumbleweed();
+            TheLevel.Add(weed);
+            Frames(1);
+            Place(weed, 290, 155);
+            Assert.True(Until(() => weed.Scene == null, 1f));
             Assert.Equal(3, Health);
         }
 

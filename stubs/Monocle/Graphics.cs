@@ -285,5 +285,8 @@ namespace Monocle {
 
         public static void Rect(float x, float y, float width, float height, Color color) {
         }
+
+        public static void Line(Vector2 start, Vector2 end, Color color, float thickness) {
+        }
     }
 }
