@@ -70,7 +70,7 @@ public static class Program {
         return false;
     }
 
-    private static bool Known(string key) => Buttons.ContainsKey(key) || key is "left" or "right" or "up" or "down";
+    private static bool Known(string key) => Buttons.ContainsKey(key) || key is "left" or "right";
 
     /// <summary>Runs frames holding the keys: buttons count as pressed on the first frame only.</summary>
     private static void Frames(int count, string[] keys) {

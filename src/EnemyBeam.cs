@@ -44,12 +44,8 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                     target = player.Center;
                 }
             } else if (timer >= chargeTime) {
-                Vector2 direction = (target - Position).SafeNormalize();
-                // The line runs from the origin past the room's far corner, so it always reaches
-                // the room's edge.
-                Vector2 end = Position + direction * (level.Bounds.Width + level.Bounds.Height);
-                if (player != null && player.Collider.Intersects(player.Position, Position, end)) {
-                    SS2023Module.PlayerTakesDamage(direction, 1);
+                if (player != null && player.Collider.Intersects(player.Position, Position, End)) {
+                    SS2023Module.PlayerTakesDamage((target - Position).SafeNormalize(), 1);
                 }
             }
             timer += Engine.DeltaTime;
@@ -58,11 +54,14 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             }
         }
 
+        // The line runs from the origin past the room's far corner, so it always reaches the room's
+        // edge.
+        private Vector2 End => Position + (target - Position).SafeNormalize() * (level.Bounds.Width + level.Bounds.Height);
+
         public override void Render() {
             // Thin and faint while aiming and holding, thick once active.
             bool active = timer >= chargeTime;
-            Vector2 end = Position + (target - Position).SafeNormalize() * (level.Bounds.Width + level.Bounds.Height);
-            Draw.Line(Position, end, active ? Color.Red : Color.Red * 0.4f, active ? 3f : 1f);
+            Draw.Line(Position, End, active ? Color.Red : Color.Red * 0.4f, active ? 3f : 1f);
         }
     }
 }
