@@ -241,9 +241,9 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 // Moves 20% toward white each frame: green goes 0, then about 51, then about 92.
                 sprite.SetColor(currRed = Color.Lerp(currRed, Color.White, 0.2f));
             }
-            if (sprite.Scale.Y != 1)
+            if (sprite.Scale.X != (int)facing)
             {
-                sprite.Scale.X = MathHelper.Lerp(sprite.Scale.X, 1, 0.1f);
+                sprite.Scale.X = MathHelper.Lerp(sprite.Scale.X, (int)facing, 0.1f);
                 sprite.Scale.Y = MathHelper.Lerp(sprite.Scale.Y, 1, 0.1f);
             }
             if (hp <= 0) {
@@ -251,7 +251,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 light.Alpha = Calc.Approach(light.Alpha, 0f, 4f * Engine.DeltaTime);
                 bloom.Alpha = light.Alpha;
             }
-            if ((int)facing != sprite.Scale.X)
+            if ((int)facing * sprite.Scale.X < 0)
             {
                 sprite.Scale.X = (int)facing;
             }

@@ -13,11 +13,11 @@ namespace Celeste.Mod.SS2023Helper.Entities
     public class MomentumSpring : Spring
     {
         /// <summary>
-        /// These are static, so every momentum spring in the scene writes the same two values each
-        /// frame.
+        /// Each spring keeps its own two values, so a second spring in the room does not shift them
+        /// again in the same frame.
         /// </summary>
-        private static float currPlayerSpeedX = 0;
-        private static float prevPlayerSpeedX = 0;
+        private float currPlayerSpeedX = 0;
+        private float prevPlayerSpeedX = 0;
         private Player player = null;
         private Level level = null;
 
@@ -118,7 +118,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 {
                     // When speed is exactly zero at contact, the value from one frame before the
                     // previous update is used, since the collision may already have cleared it.
-                    xVel = prevPlayerSpeedX;
+                    xVel = ((MomentumSpring)self).prevPlayerSpeedX;
                 }
 
                 // Set the player's X velocity before we do anything. This effect lets us maintain our X velocity even in the air, such as bouncing off the side of a spring.

@@ -62,7 +62,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                         else
                         {
                             // At zero or less the player dies, pushed away from the damage source.
-                            player.Die((player.Center - damagePos).SafeNormalize());
+                            player.Die(damagePos);
                         }
                         if (SS2023Module.playerHealth != null)
                         {
