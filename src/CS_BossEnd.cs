@@ -42,8 +42,9 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 yield return null;
             }
 
-            // State 11 with Locked keeps player input from changing the state during the cutscene.
-            player.StateMachine.State = 11;
+            // The dummy state with Locked keeps player input from changing the state during the
+            // cutscene.
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
             // Waits until the player has landed so the dialogue does not start mid-air.
             while (!player.OnGround() || player.Speed.Y < 0) {
@@ -173,7 +174,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         {
             if (player != null) {
                 player.StateMachine.Locked = false;
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 // The player is moved up until free of solids so they are not left stuck inside
                 // one.

@@ -31,7 +31,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 if (player != null) break;
                 yield return null;
             }
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
             yield return Sequence(level);
             EndCutscene(level, true);
@@ -46,7 +46,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         public override void OnEnd(Level level) {
             if (player != null) {
                 player.StateMachine.Locked = false;
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
             }
             if (flag != null) {
                 level.Session.SetFlag(flag, true);

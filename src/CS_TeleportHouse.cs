@@ -50,8 +50,8 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 }
                 yield return null;
             }
-            // With the machine locked, the player stays in state 11 until OnEnd unlocks it.
-            player.StateMachine.State = 11;
+            // With the machine locked, the player stays in the dummy state until OnEnd unlocks it.
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
             yield return 0.2f;
             yield return FadeOutLevel();
@@ -80,7 +80,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
             if (player != null)
             {
                 player.StateMachine.Locked = false;
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Speed.Y = 0f;
                 // Raises the player one pixel at a time until clear of solids, so it is not left
                 // inside terrain when freed.

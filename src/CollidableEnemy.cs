@@ -156,8 +156,8 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         }
 
         public void OnPlayerAttack(Player player) {
-            // Reacts only while the player is in state 2, moving, and the enemy is attackable.
-            if (player.StateMachine.State != 2 || !attackable || !(player.Speed != Vector2.Zero)) {
+            // Reacts only while the player is dashing, moving, and the enemy is attackable.
+            if (player.StateMachine.State != Player.StDash || !attackable || !(player.Speed != Vector2.Zero)) {
                 return;
             }
             bool flag = false;
@@ -181,10 +181,10 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 }
                 flag = true;
             }
-            // A hit needs a nonzero dash direction; it resets the player to state 0, refills the
-            // dash and deals one damage.
+            // A hit needs a nonzero dash direction; it returns the player to the normal state,
+            // refills the dash and deals one damage.
             if (flag) {
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.UseRefill(twoDashesOnBounce: false);
                 TakeDamage();
             }
