@@ -58,14 +58,14 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             }
             // Gravity is 800 px/s², halved near the jump apex (|Speed.Y| ≤ 30), with a fall speed
             // cap of 200.
-            float num = 800f;
+            float gravity = 800f;
             if (System.Math.Abs(Speed.Y) <= 30f)
             {
-                num *= 0.5f;
+                gravity *= 0.5f;
             }
             if (!OnGround(1))
             {
-                Speed.Y = Calc.Approach(Speed.Y, 200f, num * Engine.DeltaTime);
+                Speed.Y = Calc.Approach(Speed.Y, 200f, gravity * Engine.DeltaTime);
             }
             chargeSfx.UpdateSfxPosition();
             if (waitTimer > 0f)

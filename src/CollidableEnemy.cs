@@ -82,8 +82,8 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             }
             // Two sight lines offset 2 px either side of the centre line; both must be clear, so a
             // gap thinner than that does not count.
-            Vector2 vector = Calc.SafeNormalize(Calc.Perpendicular(player.Center - base.Center), 2f);
-            if (!base.Scene.CollideCheck<Solid>(base.Center + vector, player.Center + vector) && !base.Scene.CollideCheck<Solid>(base.Center - vector, player.Center - vector)) {
+            Vector2 sideOffset = Calc.SafeNormalize(Calc.Perpendicular(player.Center - base.Center), 2f);
+            if (!base.Scene.CollideCheck<Solid>(base.Center + sideOffset, player.Center + sideOffset) && !base.Scene.CollideCheck<Solid>(base.Center - sideOffset, player.Center - sideOffset)) {
                 return true;
             }
             return false;
@@ -93,13 +93,13 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             if (player == null || (!fullRoom && !InView())) {
                 return false;
             }
-            Vector2 vector = Calc.SafeNormalize(Calc.Perpendicular(player.Center - base.Center), 2f);
-            if (!base.Scene.CollideCheck<Solid>(base.Center + vector, player.Center + vector)) {
+            Vector2 sideOffset = Calc.SafeNormalize(Calc.Perpendicular(player.Center - base.Center), 2f);
+            if (!base.Scene.CollideCheck<Solid>(base.Center + sideOffset, player.Center + sideOffset)) {
 
                 // Only a player on the side the enemy faces counts, compared by Position.X.
                 if (facing == Facings.Right && player.Position.X > Position.X || (facing == Facings.Left) && (player.Position.X < Position.X)) {
 
-                    if (!base.Scene.CollideCheck<Solid>(base.Center - vector, player.Center - vector)) {
+                    if (!base.Scene.CollideCheck<Solid>(base.Center - sideOffset, player.Center - sideOffset)) {
                         return true;
                     }
                 }
@@ -111,12 +111,12 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             if (player == null || (!fullRoom && !InView())) {
                 return false;
             }
-            Vector2 vector = Calc.SafeNormalize(Calc.Perpendicular(player.Center - base.Center), 2f);
-            if (!base.Scene.CollideCheck<Solid>(base.Center + vector, player.Center + vector)) {
+            Vector2 sideOffset = Calc.SafeNormalize(Calc.Perpendicular(player.Center - base.Center), 2f);
+            if (!base.Scene.CollideCheck<Solid>(base.Center + sideOffset, player.Center + sideOffset)) {
                 // Player must be within maxHeight above or below; the default 16 gives a 32 px
                 // band.
                 if (player.Position.Y >= Position.Y - maxHeight && player.Position.Y <= Position.Y + maxHeight) {
-                    if (!base.Scene.CollideCheck<Solid>(base.Center - vector, player.Center - vector)) {
+                    if (!base.Scene.CollideCheck<Solid>(base.Center - sideOffset, player.Center - sideOffset)) {
                         return true;
                     }
                 }
@@ -160,10 +160,10 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             if (player.StateMachine.State != Player.StDash || !attackable || !(player.Speed != Vector2.Zero)) {
                 return;
             }
-            bool flag = false;
+            bool bounced = false;
             if (player.DashDir.X != 0f) {
                 player.Speed.X *= -1f;
-                flag = true;
+                bounced = true;
             }
             // changeBounce: a downward dash reflects speed, any other vertical dash uses Bounce at
             // the player's Y.
@@ -179,11 +179,11 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 else {
                     player.Speed.Y *= -1f;
                 }
-                flag = true;
+                bounced = true;
             }
             // A hit needs a nonzero dash direction; it returns the player to the normal state,
             // refills the dash and deals one damage.
-            if (flag) {
+            if (bounced) {
                 player.StateMachine.State = Player.StNormal;
                 player.UseRefill(twoDashesOnBounce: false);
                 TakeDamage();

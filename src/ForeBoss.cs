@@ -288,8 +288,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         /// and falls straight through to the next move.
         /// </summary>
         private IEnumerator FightAttackRoutine() {
-            int phase = this.currentAttackSequence.attackType;
-            switch (phase) {
+            switch (this.currentAttackSequence.attackType) {
                 case 0: {
                     yield return Spike();
                     yield return Slash(this.hp / maxHP);
@@ -433,15 +432,15 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             return Vector2.Zero;
         }
 
-        private int randomNextInt(int num) {
+        private int randomNextInt(int max) {
             Player player = this.Scene.Tracker.GetEntity<Player>();
             if (player != null) {
-                // Deterministic pick in [0, num) built from player X, player Y, the previous
-                // result and the elapsed session time divided by 10,000,000. Example with num =
+                // Deterministic pick in [0, max) built from player X, player Y, the previous
+                // result and the elapsed session time divided by 10,000,000. Example with max =
                 // 10, X = 123, previousSeed = 4, Y = 57 and elapsed 35,000,000: 3*4 + 7 + 3 = 22,
                 // and 22 % 10 = 2. Each result feeds the next call, so the order of calls changes
                 // later picks.
-                this.previousSeed = (int)(player.X % num * previousSeed + player.Y % num + (this.level.Session.Time - this.startTime) / 10000000L % num) % num;
+                this.previousSeed = (int)(player.X % max * previousSeed + player.Y % max + (this.level.Session.Time - this.startTime) / 10000000L % max) % max;
                 return (int)(this.previousSeed);
             }
             else return 0;
@@ -455,12 +454,11 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         /// </summary>
         private void UpdateCircle() {
             this.dist = Calc.Approach(this.dist, 1f, Engine.DeltaTime);
-            int num = (int)(this.timer / ((float)Math.PI * 2) * 14f + 10f);
-            float num2 = (float)Math.Sin(this.timer);
-            float num3 = (float)Math.Cos(this.timer);
+            float sin = (float)Math.Sin(this.timer);
+            float cos = (float)Math.Cos(this.timer);
             float amount = Ease.CubeOut(this.dist) * 82f;
 
-            this.Position = this.startNode - new Vector2((int)this.facing * 0.5f * num2 * amount, num3 * this.dist * 40f);
+            this.Position = this.startNode - new Vector2((int)this.facing * 0.5f * sin * amount, cos * this.dist * 40f);
 
             this.timer -= Engine.DeltaTime * 0.7f;
             if (this.timer <= 0) {
@@ -743,10 +741,10 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         private IEnumerator SpawnBotsSlowly(float delay, int numBots) {
             this.onGoingRoutine = true;
 
-            float dist = (int)(280/(numBots - 1));
+            float spacing = 280 / (numBots - 1);
 
             for (int i = 0; i < numBots; i++) {
-                this.spawnEnemy<BotBomber>(new Vector2(this.level.Camera.Left + 20 + (i*dist), this.level.Camera.Top + 8));
+                this.spawnEnemy<BotBomber>(new Vector2(this.level.Camera.Left + 20 + (i*spacing), this.level.Camera.Top + 8));
                 yield return delay;
             }
 
@@ -808,11 +806,11 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 Audio.Play("event:/galvevo/SS2023/SFX/spike");
                 this.Add(this.hurtCollider = new PlayerCollider(new Action<Player> (this.OnHitPlayer), new Hitbox(base.Width, 8f, -base.Width / 2f, base.Height / 2f - 8f), null));
 
-                Vector2 dir = new Vector2(player.Position.X, this.level.Camera.Bottom);
+                Vector2 target = new Vector2(player.Position.X, this.level.Camera.Bottom);
                 // Rotates the sprite so its spike points along the dive, minus a quarter turn.
-                float ang = Calc.Angle(Position, dir) - (float)Math.PI/2;
+                float ang = Calc.Angle(Position, target) - (float)Math.PI/2;
                 this.sprite.Rotation = ang;
-                this.Speed = Calc.SafeNormalize(dir - this.Center, 500f);
+                this.Speed = Calc.SafeNormalize(target - this.Center, 500f);
                 while (!this.OnGround(1)) {
                     yield return null;
                 }
@@ -963,10 +961,10 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             // Dust points up and away from the direction of motion. The particle count scales with
             // speed: 1 per 20 px/s.
             float direction = -1.57079637f + 0.8f * ((this.Speed.X > 0f) ? -1 : 1);
-            Vector2 vector = new Vector2((this.Speed.X > 0f) ? this.Right : this.Left, this.Bottom + 1f);
-            Vector2 value = Vector2.UnitX * 6f;
+            Vector2 position = new Vector2((this.Speed.X > 0f) ? this.Right : this.Left, this.Bottom + 1f);
+            Vector2 positionRange = Vector2.UnitX * 6f;
 
-            this.level.Particles.Emit(P_Impact, (int)Math.Abs(this.Speed.X / 20f), vector, value, direction);
+            this.level.Particles.Emit(P_Impact, (int)Math.Abs(this.Speed.X / 20f), position, positionRange, direction);
         }
 
         /// <summary>

@@ -42,16 +42,16 @@ namespace Celeste.Mod.SS2023Helper.Entities
 
 		public void RefillHealth()
 		{
-			int num = this.berryList.Count;
+			int index = this.berryList.Count;
 			// Icons are added only from the current count up to health; health here is the
 			// starting amount, as DecreaseHealth never lowers it.
-			while (num < this.health)
+			while (index < this.health)
 			{
 				PlayerHealthBar.StrawberryIcon strawberryIcon = new PlayerHealthBar.StrawberryIcon();
 				this.berryList.Add(strawberryIcon);
 				this.level.Add(strawberryIcon);
-				strawberryIcon.drawIcon(new Vector2((float)(40 + 120 * num), 950f));
-				num++;
+				strawberryIcon.drawIcon(new Vector2((float)(40 + 120 * index), 950f));
+				index++;
 			}
 		}
 

@@ -20,7 +20,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         private Vector2 startNode;
         private float waitTimer = 1f;
         private float cooldownTime = 1f;
-        private StunLightning sl;
+        private StunLightning lightning;
 
         public BotTrapper(EntityData data, Vector2 offset) : 
             base(data.Position + offset, 24f, 24f, 7, "botTrapper", false, data.Bool("left"), true)
@@ -127,16 +127,16 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             sprite.Play("seen");
             yield return 1f;
             while (true) {
-                // A new StunLightning is made each cycle and kept in sl so the loop can wait for
-                // it to be destroyed.
-                Scene.Add(sl = new StunLightning(this));
+                // A new StunLightning is made each cycle and kept in lightning so the loop can wait
+                // for it to be destroyed.
+                Scene.Add(lightning = new StunLightning(this));
                 level.Displacement.AddBurst(Position, 0.3f, 0f, 24f, 1f, null, null);
                 if (player!=null) {
                     sprite.Play("attack");
                     // The target is the player's position at this moment, not a tracked one.
-                    sl.Start(player.Position, false, 1f);
+                    lightning.Start(player.Position, false, 1f);
                 }
-                while (!sl.Destroyed) {
+                while (!lightning.Destroyed) {
                     yield return null;
                 }
                 sprite.Play("seen");

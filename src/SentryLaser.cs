@@ -250,8 +250,8 @@ namespace Celeste.Mod.SS2023Helper.Entities
             // around the bottom center.
             for (int i = 0; i < 20; i++)
             {
-                float num = Calc.NextAngle(Calc.Random);
-                level.Particles.Emit(SentryLaser.P_Ambience, 5, this.BottomCenter + Calc.AngleToVector(num, 8f), Vector2.One * 2f, num);
+                float angle = Calc.NextAngle(Calc.Random);
+                level.Particles.Emit(SentryLaser.P_Ambience, 5, this.BottomCenter + Calc.AngleToVector(angle, 8f), Vector2.One * 2f, angle);
                 yield return null;
             }
             yield break;

@@ -69,17 +69,17 @@ public class SwordKnight : CollidableEnemy {
         base.Update();
         // Gravity accelerates at 800 per second squared, halved to 400 near the apex while
         // vertical speed stays within 30, and falls to at most 200.
-        float num = 800f;
+        float gravity = 800f;
         // Forcing Idle every frame keeps a dead knight from re-entering patrol or chase while its
         // death effect plays.
         if (dead) {
             State.State = (int) States.Idle;
         }
         if (Math.Abs(Speed.Y) <= 30f) {
-            num *= 0.5f;
+            gravity *= 0.5f;
         }
         if (!base.OnGround()) {
-            Speed.Y = Calc.Approach(Speed.Y, 200f, num * Engine.DeltaTime);
+            Speed.Y = Calc.Approach(Speed.Y, 200f, gravity * Engine.DeltaTime);
         }
         MoveH(Speed.X * Engine.DeltaTime, OnCollideH);
         MoveV(Speed.Y * Engine.DeltaTime, null);

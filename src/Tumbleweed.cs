@@ -53,12 +53,12 @@ public class Tumbleweed : Actor {
         // Rotation follows horizontal speed, so the weed spins backward after a wall bounce.
         image.Rotation += Speed.X * 0.05f * Engine.DeltaTime;
 
-        float num = 100f;
+        float gravity = 100f;
         if (Math.Abs(Speed.Y) <= 30f) {
-            num *= 0.5f;
+            gravity *= 0.5f;
         }
         if (!base.OnGround()) {
-            Speed.Y = Calc.Approach(Speed.Y, 80f, num * Engine.DeltaTime);
+            Speed.Y = Calc.Approach(Speed.Y, 80f, gravity * Engine.DeltaTime);
         } else {
             // Each grounded frame slows it by 1 toward zero; it breaks once under 5.
             Speed.X = Calc.Approach(Speed.X, 0f, 1f);
