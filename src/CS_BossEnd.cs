@@ -141,15 +141,15 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 this.player.Stamina = stamina;
                 this.player.Facing = Facings.Right;
                 level.Camera.Position = level.GetFullCameraTargetAt(this.player, this.player.Position);
-                foreach (Follower follower2 in leader.Followers)
+                foreach (Follower follower in leader.Followers)
                 {
-                    if (follower2.Entity != null)
+                    if (follower.Entity != null)
                     {
                         // Followers and the leader's past points are shifted by the player's jump
                         // so the trail keeps its shape.
-                        follower2.Entity.Position += this.player.Position - playerPos;
-                        follower2.Entity.RemoveTag((int)Tags.Global);
-                        level.Session.DoNotLoad.Remove(follower2.ParentEntityID);
+                        follower.Entity.Position += this.player.Position - playerPos;
+                        follower.Entity.RemoveTag((int)Tags.Global);
+                        level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                     }
                 }
                 for (int i = 0; i < leader.PastPoints.Count; i++)

@@ -257,7 +257,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 {
                     // The old position is kept so followers and their trail can be shifted by the
                     // same amount the player moves.
-                    Vector2 vector = player.Position;
+                    Vector2 oldPosition = player.Position;
                     player.Position -= lData.Position;
                     level.Camera.Position -= lData.Position;
                     int dashes = player.Dashes;
@@ -292,19 +292,19 @@ namespace Celeste.Mod.SS2023Helper.Entities
                     // The camera is placed at the player's new position rather than keeping the
                     // old room's position.
                     level.Camera.Position = level.GetFullCameraTargetAt(player, player.Position);
-                    foreach (Follower follower2 in leader.Followers)
+                    foreach (Follower follower in leader.Followers)
                     {
-                        if (follower2.Entity != null)
+                        if (follower.Entity != null)
                         {
-                            follower2.Entity.Position += player.Position - vector;
-                            follower2.Entity.RemoveTag((int)Tags.Global);
-                            level.Session.DoNotLoad.Remove(follower2.ParentEntityID);
+                            follower.Entity.Position += player.Position - oldPosition;
+                            follower.Entity.RemoveTag((int)Tags.Global);
+                            level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                         }
                     }
                     // The trail points are shifted too, so followers keep their path relative to
                     // the player after the jump.
                     for (int j = 0; j < leader.PastPoints.Count; j++)
-                        leader.PastPoints[j] += player.Position - vector;
+                        leader.PastPoints[j] += player.Position - oldPosition;
                     leader.TransferFollowers();
                     var transition = new FadeWipe(level, true, null);
                     transition.Duration = 0.2f;

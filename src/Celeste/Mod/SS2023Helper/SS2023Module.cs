@@ -67,10 +67,10 @@ namespace Celeste.Mod.SS2023Helper {
         /// after orig on every frame, so other entities never see them solid.
         /// </summary>
         private static void playerOnUpdate(On.Celeste.Player.orig_Update orig, Player self) {
-            List<Entity> SdBarriers = self.Scene.Tracker.GetEntities<SeekerBarrier>();
+            List<Entity> barriers = self.Scene.Tracker.GetEntities<SeekerBarrier>();
             if (self.SceneAs<Level>().Wind == Vector2.Zero || self.Get<WindMover>() == null) {
                 if (self.Holding?.Entity is JellyTheo && self.SceneAs<Level>().CoreMode != Session.CoreModes.Hot) {
-                    SdBarriers.ForEach(delegate (Entity entity) {
+                    barriers.ForEach(delegate (Entity entity) {
                         entity.Collidable = true;
                     });
                     // Probes right, left, down by 3 and up. Each probe that touches a barrier
@@ -84,7 +84,7 @@ namespace Celeste.Mod.SS2023Helper {
 
             }
             orig(self);
-            SdBarriers.ForEach(delegate (Entity entity) {
+            barriers.ForEach(delegate (Entity entity) {
                 entity.Collidable = false;
             });
 
@@ -95,36 +95,36 @@ namespace Celeste.Mod.SS2023Helper {
         /// penetration. Returns false only when no barrier is touched at all.
         /// </summary>
         private static bool CollideCheckOutside(Player player, Vector2 direction) {
-            SeekerBarrier SdBarrier = player.CollideFirstOutside<SeekerBarrier>(player.Position + direction);
-            if (SdBarrier == null) {
-                SdBarrier = player.CollideFirst<SeekerBarrier>();
-                if (SdBarrier == null) {
+            SeekerBarrier barrier = player.CollideFirstOutside<SeekerBarrier>(player.Position + direction);
+            if (barrier == null) {
+                barrier = player.CollideFirst<SeekerBarrier>();
+                if (barrier == null) {
                     return false;
                 }
                 // Overlap depths on each side. A negative depth means no overlap on that side, so
                 // it becomes MaxValue and is never picked as the minimum.
-                float num = player.Right - SdBarrier.Left;
-                if (num < 0f) {
-                    num = float.MaxValue;
+                float rightDepth = player.Right - barrier.Left;
+                if (rightDepth < 0f) {
+                    rightDepth = float.MaxValue;
                 }
-                float num2 = SdBarrier.Right - player.Left;
-                if (num2 < 0f) {
-                    num2 = float.MaxValue;
+                float leftDepth = barrier.Right - player.Left;
+                if (leftDepth < 0f) {
+                    leftDepth = float.MaxValue;
                 }
-                float num3 = player.Bottom - SdBarrier.Top;
-                if (num3 < 0f) {
-                    num3 = float.MaxValue;
+                float bottomDepth = player.Bottom - barrier.Top;
+                if (bottomDepth < 0f) {
+                    bottomDepth = float.MaxValue;
                 }
-                float num4 = SdBarrier.Bottom - player.Top;
-                if (num4 < 0f) {
-                    num4 = float.MaxValue;
+                float topDepth = barrier.Bottom - player.Top;
+                if (topDepth < 0f) {
+                    topDepth = float.MaxValue;
                 }
-                float num5 = Math.Min(num, num2);
-                num5 = Math.Min(num5, num3);
-                num5 = Math.Min(num5, num4);
+                float minDepth = Math.Min(rightDepth, leftDepth);
+                minDepth = Math.Min(minDepth, bottomDepth);
+                minDepth = Math.Min(minDepth, topDepth);
                 // Ties within 0.01 are resolved in the order right, left, down, up. For example,
                 // depths of 2, 10, 5 and 7 select Vector2.UnitX.
-                direction = ((Math.Abs(num5 - num) < 0.01f) ? Vector2.UnitX : ((Math.Abs(num5 - num2) < 0.01f) ? (-Vector2.UnitX) : ((!(Math.Abs(num5 - num3) < 0.01f)) ? (-Vector2.UnitY) : (Vector2.UnitY * 3)))); ;
+                direction = ((Math.Abs(minDepth - rightDepth) < 0.01f) ? Vector2.UnitX : ((Math.Abs(minDepth - leftDepth) < 0.01f) ? (-Vector2.UnitX) : ((!(Math.Abs(minDepth - bottomDepth) < 0.01f)) ? (-Vector2.UnitY) : (Vector2.UnitY * 3)))); ;
             }
             // Vertical bounces are scaled by 10 and pushed against the facing direction. For
             // example, (0,3) facing right becomes (-1,30), which gives the bounce a sideways
@@ -140,7 +140,7 @@ namespace Celeste.Mod.SS2023Helper {
             }
             Audio.Play("event:/game/general/crystalheart_bounce", player.Center + direction);
             Input.Rumble(RumbleStrength.Light, RumbleLength.Short);
-            SdBarrier.OnReflectSeeker();
+            barrier.OnReflectSeeker();
             return true;
         }
 
@@ -149,15 +149,15 @@ namespace Celeste.Mod.SS2023Helper {
         /// collidable only for this check and then switched back off.
         /// </summary>
         private static bool playerOnPickup(On.Celeste.Player.orig_Pickup orig, Player self, Holdable pickup) {
-            List<Entity> SdBarriers = self.Scene.Tracker.GetEntities<SeekerBarrier>().ToList();
-            SdBarriers.ForEach(delegate (Entity entity) {
+            List<Entity> barriers = self.Scene.Tracker.GetEntities<SeekerBarrier>().ToList();
+            barriers.ForEach(delegate (Entity entity) {
                 entity.Collidable = true;
             });
-            bool flag = self.CollideCheck<SeekerBarrier>();
-            SdBarriers.ForEach(delegate (Entity entity) {
+            bool touchingBarrier = self.CollideCheck<SeekerBarrier>();
+            barriers.ForEach(delegate (Entity entity) {
                 entity.Collidable = false;
             });
-            if (flag && pickup.Entity is JellyTheo) {
+            if (touchingBarrier && pickup.Entity is JellyTheo) {
                 return false;
             }
             return orig(self, pickup);
@@ -318,11 +318,11 @@ namespace Celeste.Mod.SS2023Helper {
                 float stamina = player.Stamina;
                 Facings facing = player.Facing;
                 level.Session.Level = room;
-                Leader leader2 = player.Get<Leader>();
-                foreach (Follower item in leader2.Followers) {
-                    if (item.Entity != null) {
-                        item.Entity.AddTag((int)Tags.Global);
-                        level.Session.DoNotLoad.Add(item.ParentEntityID);
+                Leader leader = player.Get<Leader>();
+                foreach (Follower follower in leader.Followers) {
+                    if (follower.Entity != null) {
+                        follower.Entity.AddTag((int)Tags.Global);
+                        level.Session.DoNotLoad.Add(follower.ParentEntityID);
                     }
                 }
                 level.Remove(player);
@@ -338,17 +338,17 @@ namespace Celeste.Mod.SS2023Helper {
                 player.Stamina = stamina;
                 player.Facing = Facings.Right;
                 level.Camera.Position = level.GetFullCameraTargetAt(player, player.Position);
-                foreach (Follower follower2 in leader2.Followers) {
-                    if (follower2.Entity != null) {
-                        follower2.Entity.Position += player.Position - position;
-                        follower2.Entity.RemoveTag((int)Tags.Global);
-                        level.Session.DoNotLoad.Remove(follower2.ParentEntityID);
+                foreach (Follower follower in leader.Followers) {
+                    if (follower.Entity != null) {
+                        follower.Entity.Position += player.Position - position;
+                        follower.Entity.RemoveTag((int)Tags.Global);
+                        level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                     }
                 }
-                for (int i = 0; i < leader2.PastPoints.Count; i++) {
-                    leader2.PastPoints[i] += player.Position - position;
+                for (int i = 0; i < leader.PastPoints.Count; i++) {
+                    leader.PastPoints[i] += player.Position - position;
                 }
-                leader2.TransferFollowers();
+                leader.TransferFollowers();
                 FadeWipe wipe = new FadeWipe(level, wipeIn: true) {
                     Duration = 4.0f
                 };
