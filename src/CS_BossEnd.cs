@@ -124,7 +124,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                     {
                         // Followers are made global and kept out of the reload so they survive
                         // UnloadLevel; both are undone after loading.
-                        follower.Entity.AddTag((int)Tags.Global);
+                        follower.Entity.AddTag(Tags.Global);
                         level.Session.DoNotLoad.Add(follower.ParentEntityID);
                     }
                 }
@@ -135,7 +135,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 level.LoadLevel(Player.IntroTypes.Transition);
                 leveldata = level.Session.LevelData;
                 // The spawn closest to (-3000, 690) in room "end" becomes the respawn point.
-                level.Session.RespawnPoint = new Vector2?(Calc.ClosestTo(level.Session.LevelData.Spawns, new Vector2(-3000f, 690)));
+                level.Session.RespawnPoint = Calc.ClosestTo(level.Session.LevelData.Spawns, new Vector2(-3000f, 690));
                 this.player.Position = level.Session.RespawnPoint.Value;
                 this.player.Dashes = dashes;
                 this.player.Stamina = stamina;
@@ -148,7 +148,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                         // Followers and the leader's past points are shifted by the player's jump
                         // so the trail keeps its shape.
                         follower.Entity.Position += this.player.Position - playerPos;
-                        follower.Entity.RemoveTag((int)Tags.Global);
+                        follower.Entity.RemoveTag(Tags.Global);
                         level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                     }
                 }

@@ -253,7 +253,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 var level = this.level;
                 // The room swap runs at the end of the frame so entities are not unloaded while
                 // the scene is updating.
-                level.OnEndOfFrame = (Action)Delegate.Combine(level.OnEndOfFrame, (Action) (() =>
+                level.OnEndOfFrame += () =>
                 {
                     // The old position is kept so followers and their trail can be shifted by the
                     // same amount the player moves.
@@ -271,7 +271,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                         {
                             // The Global tag keeps the follower through UnloadLevel. DoNotLoad
                             // stops the new room from loading its own copy of that entity.
-                            follower.Entity.AddTag((int)Tags.Global);
+                            follower.Entity.AddTag(Tags.Global);
                             level.Session.DoNotLoad.Add(follower.ParentEntityID);
                         }
                     }
@@ -284,7 +284,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                     lData = level.Session.LevelData;
                     // The new room's spawn point nearest to the fixed point (-3000, 690) becomes
                     // the respawn point and the player's position.
-                    level.Session.RespawnPoint = new Vector2?(Calc.ClosestTo(level.Session.LevelData.Spawns, new Vector2(-3000f, 690f)));
+                    level.Session.RespawnPoint = Calc.ClosestTo(level.Session.LevelData.Spawns, new Vector2(-3000f, 690f));
                     player.Position = level.Session.RespawnPoint.Value;
                     player.Dashes = dashes;
                     player.Stamina = stamina;
@@ -297,7 +297,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                         if (follower.Entity != null)
                         {
                             follower.Entity.Position += player.Position - oldPosition;
-                            follower.Entity.RemoveTag((int)Tags.Global);
+                            follower.Entity.RemoveTag(Tags.Global);
                             level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                         }
                     }
@@ -314,7 +314,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                         // Sets the wipe colour back to black once the 0.2 s white fade-in is done.
                         ScreenWipe.WipeColor = Color.Black;
                     };
-                }));
+                };
             }
         }
     }

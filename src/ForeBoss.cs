@@ -804,7 +804,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 yield return 0.4f;
                 this.sprite.Play("spike");
                 Audio.Play("event:/galvevo/SS2023/SFX/spike");
-                this.Add(this.hurtCollider = new PlayerCollider(new Action<Player> (this.OnHitPlayer), new Hitbox(base.Width, 8f, -base.Width / 2f, base.Height / 2f - 8f), null));
+                this.Add(this.hurtCollider = new PlayerCollider(this.OnHitPlayer, new Hitbox(base.Width, 8f, -base.Width / 2f, base.Height / 2f - 8f), null));
 
                 Vector2 target = new Vector2(player.Position.X, this.level.Camera.Bottom);
                 // Rotates the sprite so its spike points along the dive, minus a quarter turn.
@@ -846,7 +846,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             Audio.Play("event:/galvevo/SS2023/SFX/swing", this.Position);
             this.Speed.X = 40 * (int)this.facing;
             float colliderOffset = this.facing == Facings.Right? 4 : -28;
-            this.Add(this.hurtCollider = new PlayerCollider(new Action<Player> (this.OnHitPlayer), new Hitbox(24f, 40f, colliderOffset, -this.Height / 2 - 8f), null));
+            this.Add(this.hurtCollider = new PlayerCollider(this.OnHitPlayer, new Hitbox(24f, 40f, colliderOffset, -this.Height / 2 - 8f), null));
 
             yield return 0.18f;
 
@@ -859,7 +859,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
             this.Speed.X = 40 * (int)this.facing;
             colliderOffset = this.facing == Facings.Right? -8f: -32f;
-            this.Add(this.hurtCollider = new PlayerCollider(new Action<Player> (this.OnHitPlayer), new Hitbox(40f, 16f, colliderOffset, this.Height / 2 - 16f), null));
+            this.Add(this.hurtCollider = new PlayerCollider(this.OnHitPlayer, new Hitbox(40f, 16f, colliderOffset, this.Height / 2 - 16f), null));
 
             yield return 0.18f;
 
@@ -873,7 +873,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
             this.Speed.X = 0;
             colliderOffset = this.facing == Facings.Right? -8: -28;
-            this.Add(this.hurtCollider = new PlayerCollider(new Action<Player> (this.OnHitPlayer), new Hitbox(36f, 28f, colliderOffset, -12), null));
+            this.Add(this.hurtCollider = new PlayerCollider(this.OnHitPlayer, new Hitbox(36f, 28f, colliderOffset, -12), null));
 
             yield return 0.18f;
 
@@ -960,7 +960,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
         private void ImpactParticles() {
             // Dust points up and away from the direction of motion. The particle count scales with
             // speed: 1 per 20 px/s.
-            float direction = -1.57079637f + 0.8f * ((this.Speed.X > 0f) ? -1 : 1);
+            float direction = -MathHelper.PiOver2 + 0.8f * ((this.Speed.X > 0f) ? -1 : 1);
             Vector2 position = new Vector2((this.Speed.X > 0f) ? this.Right : this.Left, this.Bottom + 1f);
             Vector2 positionRange = Vector2.UnitX * 6f;
 

@@ -68,7 +68,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
 
             // If the value is null then use vanilla springs.
             // if not then we clone the custom sprite to give us more control.
-            if (((Sprite)SpringSprite.GetValue(this)) != null)
+            if (SpringSprite.GetValue(this) != null)
             {
                 // Cloning into the existing sprite keeps the reference the base class already
                 // holds, so its bounce and disabled logic drive the custom animations.

@@ -10,10 +10,10 @@ namespace Celeste.Mod.SS2023Helper.Entities
 	{
 		public PlayerHealthBar(int amountHealth)
 		{
-			this.berryList = new List<PlayerHealthBar.StrawberryIcon>();
+			this.berryList = new List<StrawberryIcon>();
 			for (int i = 1; i <= amountHealth; i++)
 			{
-				this.berryList.Add(new PlayerHealthBar.StrawberryIcon());
+				this.berryList.Add(new StrawberryIcon());
 			}
 			this.health = amountHealth;
 			// HUD tag draws the bar in screen space; the icons carry their own HUD and Global
@@ -36,7 +36,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
 			for (int i = 0; i < this.health; i++)
 			{
 				this.level.Add(this.berryList[i]);
-				this.berryList[i].drawIcon(new Vector2((float)(40 + 120 * i), 950f));
+				this.berryList[i].drawIcon(new Vector2(40 + 120 * i, 950f));
 			}
 		}
 
@@ -47,10 +47,10 @@ namespace Celeste.Mod.SS2023Helper.Entities
 			// starting amount, as DecreaseHealth never lowers it.
 			while (index < this.health)
 			{
-				PlayerHealthBar.StrawberryIcon strawberryIcon = new PlayerHealthBar.StrawberryIcon();
+				StrawberryIcon strawberryIcon = new StrawberryIcon();
 				this.berryList.Add(strawberryIcon);
 				this.level.Add(strawberryIcon);
-				strawberryIcon.drawIcon(new Vector2((float)(40 + 120 * index), 950f));
+				strawberryIcon.drawIcon(new Vector2(40 + 120 * index, 950f));
 				index++;
 			}
 		}
@@ -71,7 +71,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
 		public override void Removed(Scene scene)
 		{
 			base.Removed(scene);
-			foreach (PlayerHealthBar.StrawberryIcon strawberryIcon in this.berryList)
+			foreach (StrawberryIcon strawberryIcon in this.berryList)
 			{
 				strawberryIcon.RemoveSelf();
 			}
@@ -85,7 +85,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
 
 		private Level level;
 
-		private List<PlayerHealthBar.StrawberryIcon> berryList;
+		private List<StrawberryIcon> berryList;
 
 		public int health;
 

@@ -42,19 +42,19 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
             // State 0 -> Wait when at a node.
             State.SetCallbacks(0,
-                new Func<int> (WaitUpdate),
+                WaitUpdate,
                 null,
-                new Action(WaitBegin)
+                WaitBegin
             );
             // State 1 -> Travel between nodes.
             State.SetCallbacks(1,
-                new Func<int>(IdleUpdate),
+                IdleUpdate,
                 null,
-                new Action(IdleBegin)
+                IdleBegin
             );
             // State 2 -> idle and attack the player
             State.SetCallbacks(2,
-                new Func<int>(AttackUpdate),
+                AttackUpdate,
                 AttackRoutine
             );
         }
@@ -198,19 +198,19 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             index = 0;
             // State 0 -> Wait when at a node.
             State.SetCallbacks(0, 
-                new Func<int> (WaitUpdate), 
+                WaitUpdate, 
                 null,
-                new Action(WaitBegin)
+                WaitBegin
             );
             // State 1 -> Travel between nodes.
             State.SetCallbacks(1,
-                new Func<int>(IdleUpdate),
+                IdleUpdate,
                 null,
-                new Action(IdleBegin)
+                IdleBegin
             );
             // State 2 -> idle and attack the player
             State.SetCallbacks(2,
-                new Func<int>(AttackUpdate),
+                AttackUpdate,
                 AttackRoutine
             );
 

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace Celeste.Mod.SS2023Helper.Entities
 {
-    [TrackedAsAttribute(typeof(CollidableEnemy))]
+    [TrackedAs(typeof(CollidableEnemy))]
     [CustomEntity("SS2023/SentryLaser")]
     public class SentryLaser : CollidableEnemy
     {
@@ -208,7 +208,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
             // No shot is fired if the turret has become unattackable during the charge.
             if (this.player != null && this.attackable)
             {
-                this.level.Add((Entity)Engine.Pooler.Create<EnemyShot>().Init(this, shootPos, target, Color.Yellow));
+                this.level.Add(Engine.Pooler.Create<EnemyShot>().Init(this, shootPos, target, Color.Yellow));
             }
             this.shooting = false;
         }
@@ -230,7 +230,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
             this.turretArm.RemoveSelf();
             base.Add(new Coroutine(DeathRoutine()));
             Audio.Play("event:/game/05_mirror_temple/seeker_death", Position);
-            base.Add(new DeathEffect(Color.DarkGray, new Vector2?(base.Center - Position))
+            base.Add(new DeathEffect(Color.DarkGray, base.Center - Position)
             {
                 OnEnd = delegate ()
                 {

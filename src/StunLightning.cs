@@ -27,7 +27,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
             // The 64 by 80 box is offset 8 down; Start subtracts 32 and 40 from the target so the
             // box is centered on it horizontally.
             Collider = new Hitbox(64, 80f, 0f, 8f);
-            Add(new PlayerCollider(new Action<Player>(this.OnPlayer), this.Collider, null));
+            Add(new PlayerCollider(this.OnPlayer, this.Collider, null));
             Add(sprite = SS2023Module.SpriteBank.Create("stunLightning"));
             Visible = true;
             Depth = -10000;

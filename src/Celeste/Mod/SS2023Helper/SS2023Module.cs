@@ -321,7 +321,7 @@ namespace Celeste.Mod.SS2023Helper {
                 Leader leader = player.Get<Leader>();
                 foreach (Follower follower in leader.Followers) {
                     if (follower.Entity != null) {
-                        follower.Entity.AddTag((int)Tags.Global);
+                        follower.Entity.AddTag(Tags.Global);
                         level.Session.DoNotLoad.Add(follower.ParentEntityID);
                     }
                 }
@@ -341,7 +341,7 @@ namespace Celeste.Mod.SS2023Helper {
                 foreach (Follower follower in leader.Followers) {
                     if (follower.Entity != null) {
                         follower.Entity.Position += player.Position - position;
-                        follower.Entity.RemoveTag((int)Tags.Global);
+                        follower.Entity.RemoveTag(Tags.Global);
                         level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                     }
                 }
