@@ -115,7 +115,6 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 level.Camera.Position -= leveldata.Position;
                 int dashes = this.player.Dashes;
                 float stamina = this.player.Stamina;
-                Facings facing = this.player.Facing;
                 level.Session.Level = "end";
                 Leader leader = this.player.Get<Leader>();
                 foreach (Follower follower in leader.Followers)
@@ -154,9 +153,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
                 }
                 for (int i = 0; i < leader.PastPoints.Count; i++)
                 {
-                    List<Vector2> pastPoints = leader.PastPoints;
-                    int index = i;
-                    pastPoints[index] += this.player.Position - playerPos;
+                    leader.PastPoints[i] += this.player.Position - playerPos;
                 }
                 leader.TransferFollowers();
                 this.fade = new FadeWipe(level, true, null)

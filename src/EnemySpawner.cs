@@ -250,7 +250,6 @@ namespace Celeste.Mod.SS2023Helper.Entities
             LevelData lData = this.level.Session.LevelData;
             if (player != null)
             {
-                var level = this.level;
                 // The room swap runs at the end of the frame so entities are not unloaded while
                 // the scene is updating.
                 level.OnEndOfFrame += () =>
@@ -262,7 +261,6 @@ namespace Celeste.Mod.SS2023Helper.Entities
                     level.Camera.Position -= lData.Position;
                     int dashes = player.Dashes;
                     float stamina = player.Stamina;
-                    Facings direction = player.Facing;
                     level.Session.Level = nextLevel;
                     Leader leader = player.Get<Leader>();
                     foreach (Follower follower in leader.Followers)

@@ -635,7 +635,6 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
                 this.subPhase++;
             }
-            yield break;
         }
 
         private IEnumerator Sequence8() {

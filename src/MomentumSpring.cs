@@ -143,7 +143,7 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 }
 
             }
-            else if (self.GetType() != typeof(MomentumSpring))
+            else
             {
                 orig(self, player);
             }

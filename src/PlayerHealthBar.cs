@@ -108,7 +108,6 @@ namespace Celeste.Mod.SS2023Helper.Entities
 			{
 				this.berrySprite.Play("createStrawberry", false, false);
 				yield return 0.32f;
-				yield break;
 			}
 
 			public void removeIcon()
@@ -121,7 +120,6 @@ namespace Celeste.Mod.SS2023Helper.Entities
 				this.berrySprite.Play("destroyStrawberry", false, false);
 				yield return 0.88f;
 				base.RemoveSelf();
-				yield break;
 			}
 
 			public override void Render()

@@ -112,7 +112,6 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             // constructor, so the fallback is not reached.
             endNode = (nodes.Count > 0 ) ? nodes[index % nodes.Count] : Position;
             index++;
-            return;
         }
 
         /// <summary>
@@ -266,7 +265,6 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             startNode = Position;
             endNode = (nodes.Count > 0) ? nodes[index % nodes.Count] : Position;
             index++;
-            return;
         }
 
         private int AttackUpdate()

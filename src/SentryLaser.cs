@@ -182,13 +182,11 @@ namespace Celeste.Mod.SS2023Helper.Entities
             this.chargeSfx.Play("event:/char/badeline/boss_bullet");
             yield return 0.5f;
             this.Shoot(0f);
-            yield break;
         }
         private int ShootUpdate()
         {
-            // This returns on the first pass; the state stays in shoot until Shoot clears the flag
-            // after the 0.5 second charge.
-            while (this.shooting)
+            // The state stays in shoot until Shoot clears the flag after the 0.5 second charge.
+            if (this.shooting)
             {
                 return StShoot;
             }
@@ -254,7 +252,6 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 level.Particles.Emit(SentryLaser.P_Ambience, 5, this.BottomCenter + Calc.AngleToVector(angle, 8f), Vector2.One * 2f, angle);
                 yield return null;
             }
-            yield break;
         }
     }
 }

@@ -124,7 +124,7 @@ namespace Celeste.Mod.SS2023Helper {
                 minDepth = Math.Min(minDepth, topDepth);
                 // Ties within 0.01 are resolved in the order right, left, down, up. For example,
                 // depths of 2, 10, 5 and 7 select Vector2.UnitX.
-                direction = ((Math.Abs(minDepth - rightDepth) < 0.01f) ? Vector2.UnitX : ((Math.Abs(minDepth - leftDepth) < 0.01f) ? (-Vector2.UnitX) : ((!(Math.Abs(minDepth - bottomDepth) < 0.01f)) ? (-Vector2.UnitY) : (Vector2.UnitY * 3)))); ;
+                direction = ((Math.Abs(minDepth - rightDepth) < 0.01f) ? Vector2.UnitX : ((Math.Abs(minDepth - leftDepth) < 0.01f) ? (-Vector2.UnitX) : ((!(Math.Abs(minDepth - bottomDepth) < 0.01f)) ? (-Vector2.UnitY) : (Vector2.UnitY * 3))));
             }
             // Vertical bounces are scaled by 10 and pushed against the facing direction. For
             // example, (0,3) facing right becomes (-1,30), which gives the bounce a sideways
@@ -316,7 +316,6 @@ namespace Celeste.Mod.SS2023Helper {
                 level.Camera.Position -= leveldata.Position;
                 int dashCount = player.Dashes;
                 float stamina = player.Stamina;
-                Facings facing = player.Facing;
                 level.Session.Level = room;
                 Leader leader = player.Get<Leader>();
                 foreach (Follower follower in leader.Followers) {
