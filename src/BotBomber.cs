@@ -44,13 +44,13 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             base.Added(scene);
             init();
         }
-        private new void WaitBegin() {
+        private void WaitBegin() {
             sprite.Play("idle");
             waitTimer = 1;
 
         }
 
-        private new int WaitUpdate() {
+        private int WaitUpdate() {
             float dist = specialSpawn ? 300f : 100f;
             if (PlayerInRange(dist)) {
                 return 2;
@@ -61,7 +61,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             }
             return 0;
         }
-        private new int IdleUpdate() {
+        private int IdleUpdate() {
             float dist = specialSpawn ? 300f : 100f;
             if (PlayerInRange(dist)) {
                 return 2;
@@ -78,7 +78,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             return 1;
         }
 
-        private new void IdleBegin() {
+        private void IdleBegin() {
             sprite.Play("idle");
             at = 0f;
             startNode = Position;
@@ -88,7 +88,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             index++;
         }
 
-        private new int AttackUpdate() {
+        private int AttackUpdate() {
             // Explodes on touching a solid, the player or another enemy. The attack has no other
             // end, so this is its only exit.
             if (CollideCheck<Solid>(Position) || CollideCheck<Player>(Position) || CollideCheck<CollidableEnemy>(Position)) {
@@ -97,7 +97,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             return 2;
         }
 
-        private new IEnumerator AttackRoutine() {
+        private IEnumerator AttackRoutine() {
             at = 0f;
             sprite.Play("seen");
             Audio.Play("event:/galvevo/SS2023/SFX/notice");
@@ -110,8 +110,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             sprite.Rotation = Calc.Angle(start, end) - (float)System.Math.PI/2;
             while (true) {
                 if (player != null) {
-                    Vector2 newPos = Vector2.Lerp(start, end, Ease.CubeIn(at));
-                    Position = newPos;
+                    Position = Vector2.Lerp(start, end, Ease.CubeIn(at));
                 }
                 at += 2.0f * Engine.DeltaTime;
                 yield return null;

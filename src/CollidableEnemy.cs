@@ -157,7 +157,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
         public void OnPlayerAttack(Player player) {
             // Reacts only while the player is dashing, moving, and the enemy is attackable.
-            if (player.StateMachine.State != Player.StDash || !attackable || !(player.Speed != Vector2.Zero)) {
+            if (player.StateMachine.State != Player.StDash || !attackable || player.Speed == Vector2.Zero) {
                 return;
             }
             bool bounced = false;

@@ -807,8 +807,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
 
                 Vector2 target = new Vector2(player.Position.X, this.level.Camera.Bottom);
                 // Rotates the sprite so its spike points along the dive, minus a quarter turn.
-                float ang = Calc.Angle(Position, target) - (float)Math.PI/2;
-                this.sprite.Rotation = ang;
+                this.sprite.Rotation = Calc.Angle(Position, target) - (float)Math.PI/2;
                 this.Speed = Calc.SafeNormalize(target - this.Center, 500f);
                 while (!this.OnGround(1)) {
                     yield return null;

@@ -34,7 +34,7 @@ namespace Celeste.Mod.SS2023Helper.Entities {
             yield return 0.5f;
             // Two laughs play at once, eight times at 0.5 second intervals, which takes about 4
             // seconds.
-            for (int i = 0; i < 8; i = i + 1) {
+            for (int i = 0; i < 8; i++) {
                 Audio.Play("event:/char/granny/laugh_oneha");
                 Audio.Play("event:/char/granny/laugh_oneha");
                 yield return 0.5f;

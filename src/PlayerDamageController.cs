@@ -93,9 +93,9 @@ namespace Celeste.Mod.SS2023Helper.Entities
                 Add(shakeTween);
                 shakeTween.OnUpdate = (Tween t) =>
                 {
-                    Vector2 vector = from + (to - from) * t.Eased;
-                    player.MoveToX(vector.X);
-                    player.MoveToY(vector.Y);
+                    Vector2 position = from + (to - from) * t.Eased;
+                    player.MoveToX(position.X);
+                    player.MoveToY(position.Y);
                     // Rotation snaps to whole multiples of 2π, which leaves the sprite visually
                     // unrotated.
                     player.Sprite.Rotation = (float)(Math.Floor(t.Eased * 4) * (Math.PI * 2));
